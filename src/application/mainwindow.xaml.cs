@@ -23,9 +23,7 @@ using Microsoft.Win32;
 using MIVIFEN;
 using System.Security.Principal;
 
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using WebSocket4Net;
 
 namespace application
@@ -34,7 +32,7 @@ namespace application
 
     public partial class MainWindow : Window
     {
-        private const string PipeName = "MIVIFEN.Seldalix-for-windows";
+        internal const string PipeName = "MIVIFEN.Seldalix-for-windows";
 
         private WebSocket _wsPushNotifications = null;
         private UploadQueueItem _currentUploadItem;
@@ -157,6 +155,13 @@ namespace application
         }
 
         private void btnUploadFile_Click(object sender, RoutedEventArgs e) {
+            // A switch replayed after sign-in or read from the pipe arrives on a worker thread, and
+            // the dialog must be shown from the window's own.
+            if (!Dispatcher.CheckAccess()) {
+                Dispatcher.BeginInvoke((Action)(() => btnUploadFile_Click(sender, e)));
+                return;
+            }
+
             var openFileDialog = new OpenFileDialog() {
                 DefaultExt = ".txt",
                 Filter = "All files|*.*",
