@@ -216,6 +216,7 @@ namespace application
 
                 var screenshotWindow = new ScreenshotWindow(ScreenshotWindow.Modes.WindowGrabbing);
                 screenshotWindow.ScreenshotTaken += ScreenshotWindow_ScreenshotTaken;
+                screenshotWindow.ScreenshotCancelled += ScreenshotWindow_screenshotCancelled;
                 screenshotWindow.Take();
             }));
         }
@@ -293,6 +294,7 @@ namespace application
                     }));
 
                     _tracking.TrackUser(_api.AuthenticatedUser);
+                    PushNotifications_Start();
 
                     loggedIn = true;
 
@@ -805,6 +807,8 @@ namespace application
                         ErrorMessageBox($"Could not upload {_currentUploadItem.UploadFilename ?? Path.GetFileName(_currentUploadItem.Path)} because:\n\n{exc.Message}");
                     }
                 } finally {
+                    if (_currentUploadItem.DeleteAfterUpload) File.Delete(_currentUploadItem.Path);
+
                     Dispatcher.BeginInvoke((Action)(delegate () {
                         pbUploader.Position = 0;
                         lblStatus.Text = (uploaded) ? Properties.Resources.UploadCompleteStatusBarText : Properties.Resources.UploadFailedStatusBarText;
@@ -928,6 +932,9 @@ namespace application
         }
 
         private void MainWindow_Closed(object sender, EventArgs e) {
+            Properties.Settings.Default.WinTop = Top;
+            Properties.Settings.Default.WinLeft = Left;
+
             // Settings changed elsewhere, such as login details, are saved to disk only here, when
             // the window closes.
             Properties.Settings.Default.Save();
@@ -1104,7 +1111,13 @@ namespace application
                                     int i = pgAuth_MyAccount.SeldalixHistory.IndexOf(updatedFile);
                                     if (i != -1) {
                                         Seldalix.File existingFile = (Seldalix.File) pgAuth_MyAccount.SeldalixHistory[i];
-
+                                        existingFile.Name = updatedFile.Name;
+                                        existingFile.URL = updatedFile.URL;
+                                        existingFile.Type = updatedFile.Type;
+                                        existingFile.Uploaded = updatedFile.Uploaded;
+                                        existingFile.Size = updatedFile.Size;
+                                        existingFile.Thumbs = updatedFile.Thumbs;
+                                        existingFile.Downloads = updatedFile.Downloads;
                                     }
                                 })
                             ).Wait();
