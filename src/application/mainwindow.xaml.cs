@@ -94,6 +94,7 @@ namespace application
                         _postLoginAction = PostLoginAction.UploadWindowGrab;
                         break;
                 }
+                _startUpSwitch = _postLoginAction != PostLoginAction.None;
             }
 
             if (!string.IsNullOrEmpty(Properties.Settings.Default.Username) && !string.IsNullOrEmpty(Properties.Settings.Default.Password)) {
@@ -299,7 +300,7 @@ namespace application
                     loggedIn = true;
 
                     // This replays a switch given at start-up or over the pipe before sign-in,
-                    // once the account is ready.
+                    // once the account is ready, and then clears it so later sign-ins replay nothing.
                     switch (_postLoginAction) {
                         case PostLoginAction.UploadFile:
                             btnUploadFile_Click(null, null);
@@ -314,6 +315,7 @@ namespace application
                             btnUploadWindowGrab_Click(null, null);
                             break;
                     }
+                    _postLoginAction = PostLoginAction.None;
                 }
                 catch (Seldalix.UnauthorisedUserException exc) {
                     Dispatcher.BeginInvoke((Action)(() => {
@@ -341,8 +343,9 @@ namespace application
                         _startUpLogin = false;
 
                         string[] args = Environment.GetCommandLineArgs();
-                        // Index 0 is the executable, so every later argument is queued as a path.
-                        for (int i = 1; i < args.Length; i++) {
+                        // Index 0 is the executable, and index 1 is skipped when the constructor read it
+                        // as a switch, so every other argument is queued as a path.
+                        for (int i = _startUpSwitch ? 2 : 1; i < args.Length; i++) {
                             var uploadItem = new UploadQueueItem {
                                 Path = args[i], Method = "send-to"
                             };
@@ -855,6 +858,7 @@ namespace application
         #region Event handlers
 
         private bool _startUpLogin = true;
+        private bool _startUpSwitch;
 
         private void pgAuthenticated_DragEnter(object sender, DragEventArgs e)
         {
