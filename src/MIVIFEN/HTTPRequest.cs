@@ -156,8 +156,10 @@ namespace MIVIFEN
 				byte[] bytes = Encoding.UTF8.GetBytes(bodyContent);
 				// ContentLength must be set before the request stream is opened.
 				this.Request.ContentLength = (long)bytes.Length;
-				Stream requestStream = this.Request.GetRequestStream();
-				requestStream.Write(bytes, 0, bytes.Length);
+				using (Stream requestStream = this.Request.GetRequestStream())
+				{
+					requestStream.Write(bytes, 0, bytes.Length);
+				}
 			}
 			else
 			{
@@ -193,34 +195,36 @@ namespace MIVIFEN
 					byte[] array = list.ToArray();
 					list.Clear();
 					this.Request.ContentLength = (long)array.Length;
-					Stream requestStream2 = this.Request.GetRequestStream();
-					int bytesWritten = 0;
-					DateTime? chunkStart = null;
-					int bytesSinceReport = 0;
-					int chunkSize;
-					do
+					using (Stream requestStream2 = this.Request.GetRequestStream())
 					{
-						// Writes in chunks of 16384 bytes. A chunk shorter than that is the last
-						// one.
-						chunkSize = Math.Min(16384, array.Length - bytesWritten);
-						if (chunkStart == null)
+						int bytesWritten = 0;
+						DateTime? chunkStart = null;
+						int bytesSinceReport = 0;
+						int chunkSize;
+						do
 						{
-							chunkStart = new DateTime?(DateTime.Now);
+							// Writes in chunks of 16384 bytes. A chunk shorter than that is the last
+							// one.
+							chunkSize = Math.Min(16384, array.Length - bytesWritten);
+							if (chunkStart == null)
+							{
+								chunkStart = new DateTime?(DateTime.Now);
+							}
+							requestStream2.Write(array, bytesWritten, chunkSize);
+							bytesWritten += chunkSize;
+							bytesSinceReport += chunkSize;
+							TimeSpan timeSpan = DateTime.Now.Subtract(chunkStart.Value);
+							// Reports at most about every 500 ms. For example, 40 chunks written in
+							// 600 ms report chunkSize 655360 and timeTaken 600.
+							if (timeSpan.TotalMilliseconds >= 500.0)
+							{
+								this.ProgressChangedCall(bytesWritten, array.Length, bytesSinceReport, (long)timeSpan.TotalMilliseconds);
+								chunkStart = null;
+								bytesSinceReport = 0;
+							}
 						}
-						requestStream2.Write(array, bytesWritten, chunkSize);
-						bytesWritten += chunkSize;
-						bytesSinceReport += chunkSize;
-						TimeSpan timeSpan = DateTime.Now.Subtract(chunkStart.Value);
-						// Reports at most about every 500 ms. For example, 40 chunks written in
-						// 600 ms report chunkSize 655360 and timeTaken 600.
-						if (timeSpan.TotalMilliseconds >= 500.0)
-						{
-							this.ProgressChangedCall(bytesWritten, array.Length, bytesSinceReport, (long)timeSpan.TotalMilliseconds);
-							chunkStart = null;
-							bytesSinceReport = 0;
-						}
+						while (chunkSize >= 16384 && bytesWritten < array.Length);
 					}
-					while (chunkSize >= 16384 && bytesWritten < array.Length);
 					// Always ends with a full-length report, even when the upload finished in
 					// under 500 ms.
 					this.ProgressChangedCall(array.Length, array.Length, 0, 0L);
@@ -260,7 +264,8 @@ namespace MIVIFEN
 
 		/// <summary>
 		/// Reads the body once and caches it, and later calls return the same array.
-		/// progressHandler receives the percentage of ContentLength read so far.
+		/// progressHandler receives the percentage of ContentLength read so far, and is not called
+		/// when the reply gives no length, as a chunked or unpacked gzip reply does.
 		/// </summary>
 		public byte[] GetResponseData(Action<double> progressHandler = null)
 		{
@@ -282,7 +287,7 @@ namespace MIVIFEN
 				{
 					array = binaryReader.ReadBytes(4096);
 					memoryStream.Write(array, 0, array.Length);
-					if (progressHandler != null)
+					if (progressHandler != null && this.Response.ContentLength > 0)
 					{
 						progressHandler((double)memoryStream.Length * 1.0 / (double)this.Response.ContentLength * 100.0);
 					}
