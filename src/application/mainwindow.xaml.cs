@@ -64,9 +64,9 @@ namespace application
             mbMainMenu.AddButton("7", "Settings", btnSettings_Click, MenuBar.Side.Right);
             mbMainMenu.AddButton("8", "Log out", btnLogout_Click, MenuBar.Side.Right);
 
-            // A saved position is restored only when WinTop is -1 or higher. Otherwise the window
-            // starts centred on the screen.
-            if (Properties.Settings.Default.WinTop > -1 && Properties.Settings.Default.WinTop > -1) {
+            // A saved position is restored only when WinTop and WinLeft are both above -1. Otherwise
+            // the window starts centred on the screen.
+            if (Properties.Settings.Default.WinTop > -1 && Properties.Settings.Default.WinLeft > -1) {
                 Top = Properties.Settings.Default.WinTop;
                 Left = Properties.Settings.Default.WinLeft;
             }
@@ -174,7 +174,7 @@ namespace application
 
             foreach (var uploadItem in from file in openFileDialog.FileNames
                                        select new UploadQueueItem { Path = file, Method = "file" }) {
-                _uploadQueue.Enqueue(uploadItem);
+                lock (_uploadQueue) _uploadQueue.Enqueue(uploadItem);
             }
         }
 
@@ -192,7 +192,7 @@ namespace application
                     Path = folderBrowserDialog.SelectedPath, Method = "folder"
                 };
 
-                _uploadQueue.Enqueue(uploadItem);
+                lock (_uploadQueue) _uploadQueue.Enqueue(uploadItem);
             }));
         }
 
@@ -225,6 +225,9 @@ namespace application
         private void btnLogout_Click(object sender, RoutedEventArgs e) {
             Properties.Settings.Default.Username = "";
             Properties.Settings.Default.Password = "";
+
+            lock (_uploadQueue) _uploadQueue.Clear();
+            PushNotifications_Stop();
 
             pgLogInForm.Clear(true, true);
 
@@ -350,7 +353,7 @@ namespace application
                                 Path = args[i], Method = "send-to"
                             };
 
-                            _uploadQueue.Enqueue(uploadItem);
+                            lock (_uploadQueue) _uploadQueue.Enqueue(uploadItem);
                         }
                     });
                 }));
@@ -433,7 +436,7 @@ namespace application
         private void Seldalix_BackToSignInScreen(string reason) {
             lblStatus.Text = Properties.Resources.IdleStatusBarText;
 
-            _uploadQueue.Clear();
+            lock (_uploadQueue) _uploadQueue.Clear();
             PushNotifications_Stop();
 
             // The saved password is cleared but the username is kept, so only the password must be
@@ -472,7 +475,7 @@ namespace application
             if (_api.AuthenticatedUser.Plan.ToLower() == "pro") return;
             MessageBoxResult result = MessageBox.Show($"You have exceeded your daily upload limit of {_api.AuthenticatedUser.DailyUploadAllowance} files which resets at midnight GMT.\n\nWould you like to Go Pro and enjoy an unlimited amount of uploads and more?", "Seldalix error", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (result == MessageBoxResult.Yes) btnGoPro_Click(null, null);
-            _uploadQueue.Clear();
+            lock (_uploadQueue) _uploadQueue.Clear();
         }
 
         public void ScreenshotWindow_screenshotCancelled(ScreenshotWindow screenshotWindow) {
@@ -522,7 +525,7 @@ namespace application
                     Path = tempFile, UploadFilename = screenshotFilename, Method = method, DeleteAfterUpload = true
                 };
 
-                _uploadQueue.Enqueue(uploadItem);
+                lock (_uploadQueue) _uploadQueue.Enqueue(uploadItem);
             }
         }
 
@@ -670,7 +673,7 @@ namespace application
                 catch (Exception exc) {
                     ErrorMessageBox($"Failed to connect to Seldalix because:\n\n{exc.Message}\n\nThe upload queue has been cleared.");
                     Dispatcher.BeginInvoke((Action)(() => lblStatus.Text = Properties.Resources.IdleStatusBarText));
-                    _uploadQueue.Clear();
+                    lock (_uploadQueue) _uploadQueue.Clear();
                     continue;
                 }
 
@@ -682,7 +685,11 @@ namespace application
                     continue;
                 }
 
-                _currentUploadItem = _uploadQueue.Dequeue();
+                // The window's thread may have cleared the queue since the check at the top.
+                lock (_uploadQueue) {
+                    if (_uploadQueue.Count == 0) continue;
+                    _currentUploadItem = _uploadQueue.Dequeue();
+                }
 
                 // If the path cannot be read, the attributes stay 0, so the item is treated as a
                 // file and reported as not found below.
@@ -740,6 +747,7 @@ namespace application
                     // Files equal to MaxFileSize are allowed. Only larger ones are rejected.
                     if (fileInfo.Length > _api.AuthenticatedUser.MaxFileSize) {
                         Seldalix_FileTooBig(_currentUploadItem);
+                        if (_currentUploadItem.DeleteAfterUpload) File.Delete(_currentUploadItem.Path);
                         Dispatcher.BeginInvoke((Action)(() => lblStatus.Text = Properties.Resources.UploadFailedStatusBarText));
                         continue;
                     }
@@ -798,7 +806,7 @@ namespace application
                         ErrorMessageBox($"Your account needs to be activated to continue uploading. To activate your account, follow the instructions that were sent to { _api.AuthenticatedUser.Email }");
                         // An inactive account would fail every remaining item, so the whole queue
                         // is dropped.
-                        _uploadQueue.Clear();
+                        lock (_uploadQueue) _uploadQueue.Clear();
                     }
                     catch (Seldalix.DailyUploadLimitExceededException) {
                         Seldalix_DailyUploadLimitExceeded();
@@ -910,7 +918,7 @@ namespace application
 
             foreach (var uploadItem in from file in files
                                        select new UploadQueueItem { Path = file, Method = "dropped" }) {
-                _uploadQueue.Enqueue(uploadItem);
+                lock (_uploadQueue) _uploadQueue.Enqueue(uploadItem);
             }
         }
 
