@@ -12,7 +12,7 @@ namespace Seldalix
     [JsonObject(MemberSerialization.OptOut)]
     public class File : INotifyPropertyChanged
     {
-        private PropertyChangedEventHandler periodPropertyChanged;
+        private PropertyChangedEventHandler propertyChanged;
 
         /// <summary>
         /// Explicit accessors keep a private delegate field that OnPropertyChanged can invoke
@@ -20,8 +20,8 @@ namespace Seldalix
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged
         {
-            add { periodPropertyChanged += value; }
-            remove { periodPropertyChanged -= value; }
+            add { propertyChanged += value; }
+            remove { propertyChanged -= value; }
         }
 
 
@@ -261,8 +261,8 @@ namespace Seldalix
 
         public virtual void OnPropertyChanged(string propertyName)
         {
-            if (periodPropertyChanged != null)
-                periodPropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+            if (propertyChanged != null)
+                propertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }

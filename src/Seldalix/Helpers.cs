@@ -38,7 +38,7 @@ namespace Seldalix
 		/// </summary>
 		public static string ToQueryString<T>(T o)
 		{
-			int num = 0;
+			int pairsWritten = 0;
 			StringBuilder stringBuilder = new StringBuilder();
 			PropertyInfo[] properties = typeof(T).GetProperties();
 			for (int i = 0; i < properties.Length; i++)
@@ -47,24 +47,23 @@ namespace Seldalix
 				object value = propertyInfo.GetValue(o, null);
 				if (value != null)
 				{
-					if (num != 0)
+					if (pairsWritten != 0)
 					{
 						stringBuilder.Append("&");
 					}
-					string text = propertyInfo.Name;
+					string key = propertyInfo.Name;
 					object[] customAttributes = propertyInfo.GetCustomAttributes(typeof(QueryStringAttribute), true);
 					// Without a QueryString attribute, the property name itself is the key.
 					if (customAttributes.Length > 0 && customAttributes[0] is QueryStringAttribute)
 					{
-						text = (customAttributes[0] as QueryStringAttribute).Name;
+						key = (customAttributes[0] as QueryStringAttribute).Name;
 					}
-					string text2 = value.ToString();
+					string valueText = value.ToString();
 					if (value is DateTime)
 					{
-						DateTime dateTime = (DateTime)value;
 						// The time is converted to UTC first. For example, 14:30 local at UTC+2
 						// becomes "…T12:30:00Z".
-						text2 = dateTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+						valueText = ((DateTime)value).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
 					}
 					else
 					{
@@ -72,11 +71,11 @@ namespace Seldalix
 						{
 							// bool.ToString gives "True" or "False", which are lowered to true or
 							// false.
-							text2 = text2.ToLower();
+							valueText = valueText.ToLower();
 						}
 					}
-					stringBuilder.AppendFormat("{0}={1}", text, HttpUtility.UrlEncode(text2));
-					num++;
+					stringBuilder.AppendFormat("{0}={1}", key, HttpUtility.UrlEncode(valueText));
+					pairsWritten++;
 				}
 			}
 			return stringBuilder.ToString();

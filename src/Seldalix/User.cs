@@ -38,7 +38,7 @@ namespace Seldalix
 		{
 			get
 			{
-				double num = (double)this.MaxFileSize;
+				double size = this.MaxFileSize;
 				Queue<string> queue = new Queue<string>(new List<string>
 				{
 					"b",
@@ -47,13 +47,13 @@ namespace Seldalix
 					"Gb",
 					"Tb"
 				});
-				string text = num + queue.Dequeue();
-				while (num >= 1024.0 && queue.Count > 0)
+				string formatted = size + queue.Dequeue();
+				while (size >= 1024.0 && queue.Count > 0)
 				{
-					num /= 1024.0;
-					text = num + queue.Dequeue();
+					size /= 1024.0;
+					formatted = size + queue.Dequeue();
 				}
-				return text;
+				return formatted;
 			}
 		}
 
