@@ -45,27 +45,21 @@ namespace MIVIFEN
 				Assembly executingAssembly = Assembly.GetExecutingAssembly();
 				AssemblyName name = executingAssembly.GetName();
 				FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(executingAssembly.Location);
-				stringBuilder.AppendFormat("{0}/{1}.{2}.{3}", new object[]
+				stringBuilder.AppendFormat("{0}/{1}.{2}.{3}", name.Name, versionInfo.FileMajorPart, versionInfo.FileMinorPart, versionInfo.FileBuildPart);
+				string platform = (Environment.OSVersion.Platform == PlatformID.Win32NT) ? "Windows NT" : "Windows";
+				List<string> comments = new List<string>
 				{
-					name.Name,
-					versionInfo.FileMajorPart,
-					versionInfo.FileMinorPart,
-					versionInfo.FileBuildPart
-				});
-				string text = (Environment.OSVersion.Platform == PlatformID.Win32NT) ? "Windows NT" : "Windows";
-				List<string> list = new List<string>
-				{
-					string.Format("{0} {1}.{2}", text, Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor)
+					string.Format("{0} {1}.{2}", platform, Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor)
 				};
 				if (Environment.Is64BitProcess)
 				{
-					list.Add("Win64");
-					list.Add("x64");
+					comments.Add("Win64");
+					comments.Add("x64");
 				}
-				list.Add(CultureInfo.InstalledUICulture.Name);
-				if (list.Count > 0)
+				comments.Add(CultureInfo.InstalledUICulture.Name);
+				if (comments.Count > 0)
 				{
-					stringBuilder.AppendFormat(" ({0})", string.Join("; ", list));
+					stringBuilder.AppendFormat(" ({0})", string.Join("; ", comments));
 				}
 				return HTTPRequest._userAgent = stringBuilder.ToString();
 			}
@@ -85,27 +79,27 @@ namespace MIVIFEN
 		{
 			add
 			{
-				HTTPRequest.UploadProgressChangedEventHandler uploadProgressChangedEventHandler = this._progressChanged;
-				HTTPRequest.UploadProgressChangedEventHandler uploadProgressChangedEventHandler2;
+				HTTPRequest.UploadProgressChangedEventHandler current = this._progressChanged;
+				HTTPRequest.UploadProgressChangedEventHandler previous;
 				do
 				{
-					uploadProgressChangedEventHandler2 = uploadProgressChangedEventHandler;
-					HTTPRequest.UploadProgressChangedEventHandler value2 = (HTTPRequest.UploadProgressChangedEventHandler)Delegate.Combine(uploadProgressChangedEventHandler2, value);
-					uploadProgressChangedEventHandler = Interlocked.CompareExchange<HTTPRequest.UploadProgressChangedEventHandler>(ref this._progressChanged, value2, uploadProgressChangedEventHandler2);
+					previous = current;
+					HTTPRequest.UploadProgressChangedEventHandler combined = (HTTPRequest.UploadProgressChangedEventHandler)Delegate.Combine(previous, value);
+					current = Interlocked.CompareExchange<HTTPRequest.UploadProgressChangedEventHandler>(ref this._progressChanged, combined, previous);
 				}
-				while (uploadProgressChangedEventHandler != uploadProgressChangedEventHandler2);
+				while (current != previous);
 			}
 			remove
 			{
-				HTTPRequest.UploadProgressChangedEventHandler uploadProgressChangedEventHandler = this._progressChanged;
-				HTTPRequest.UploadProgressChangedEventHandler uploadProgressChangedEventHandler2;
+				HTTPRequest.UploadProgressChangedEventHandler current = this._progressChanged;
+				HTTPRequest.UploadProgressChangedEventHandler previous;
 				do
 				{
-					uploadProgressChangedEventHandler2 = uploadProgressChangedEventHandler;
-					HTTPRequest.UploadProgressChangedEventHandler value2 = (HTTPRequest.UploadProgressChangedEventHandler)Delegate.Remove(uploadProgressChangedEventHandler2, value);
-					uploadProgressChangedEventHandler = Interlocked.CompareExchange<HTTPRequest.UploadProgressChangedEventHandler>(ref this._progressChanged, value2, uploadProgressChangedEventHandler2);
+					previous = current;
+					HTTPRequest.UploadProgressChangedEventHandler remaining = (HTTPRequest.UploadProgressChangedEventHandler)Delegate.Remove(previous, value);
+					current = Interlocked.CompareExchange<HTTPRequest.UploadProgressChangedEventHandler>(ref this._progressChanged, remaining, previous);
 				}
-				while (uploadProgressChangedEventHandler != uploadProgressChangedEventHandler2);
+				while (current != previous);
 			}
 		}
 
@@ -155,7 +149,7 @@ namespace MIVIFEN
 			{
 				byte[] bytes = Encoding.UTF8.GetBytes(bodyContent);
 				// ContentLength must be set before the request stream is opened.
-				this.Request.ContentLength = (long)bytes.Length;
+				this.Request.ContentLength = bytes.Length;
 				using (Stream requestStream = this.Request.GetRequestStream())
 				{
 					requestStream.Write(bytes, 0, bytes.Length);
@@ -167,35 +161,35 @@ namespace MIVIFEN
 				{
 					// The whole multipart body is built in memory first so that its exact length
 					// is known up front.
-					List<byte> list = new List<byte>();
-					list.AddRange(Encoding.UTF8.GetBytes(string.Format("--{0}\r\n", this._formDataBoundary)));
+					List<byte> body = new List<byte>();
+					body.AddRange(Encoding.UTF8.GetBytes(string.Format("--{0}\r\n", this._formDataBoundary)));
 					// Only the last part's closing boundary gets the trailing "--" terminator.
-					HTTPFormData hTTPFormData = this._formData[this._formData.Count - 1];
-					foreach (HTTPFormData current in this._formData)
+					HTTPFormData lastFormData = this._formData[this._formData.Count - 1];
+					foreach (HTTPFormData formData in this._formData)
 					{
 						StringBuilder stringBuilder = new StringBuilder();
-						if (current.ExtraParameters != null && current.ExtraParameters.Count > 0)
+						if (formData.ExtraParameters != null && formData.ExtraParameters.Count > 0)
 						{
-							foreach (KeyValuePair<string, string> current2 in current.ExtraParameters)
+							foreach (KeyValuePair<string, string> parameter in formData.ExtraParameters)
 							{
 								// Double quotes are stripped from values so they cannot end the
 								// quoted parameter early.
-								stringBuilder.AppendFormat("; {0}=\"{1}\"", current2.Key, current2.Value.Replace("\"", ""));
+								stringBuilder.AppendFormat("; {0}=\"{1}\"", parameter.Key, parameter.Value.Replace("\"", ""));
 							}
 						}
-						list.AddRange(Encoding.UTF8.GetBytes(string.Format("Content-Disposition: form-data; name=\"{0}\"{1}\r\n", current.Field, stringBuilder)));
-						if (current.ContentType != null)
+						body.AddRange(Encoding.UTF8.GetBytes(string.Format("Content-Disposition: form-data; name=\"{0}\"{1}\r\n", formData.Field, stringBuilder)));
+						if (formData.ContentType != null)
 						{
-							list.AddRange(Encoding.UTF8.GetBytes(string.Format("Content-Type: {0}\r\n", current.ContentType)));
+							body.AddRange(Encoding.UTF8.GetBytes(string.Format("Content-Type: {0}\r\n", formData.ContentType)));
 						}
-						list.AddRange(Encoding.UTF8.GetBytes("\r\n"));
-						list.AddRange(current.Data);
-						list.AddRange(Encoding.UTF8.GetBytes(string.Format("\r\n--{0}{1}\r\n", this._formDataBoundary, (hTTPFormData == current) ? "--" : "")));
+						body.AddRange(Encoding.UTF8.GetBytes("\r\n"));
+						body.AddRange(formData.Data);
+						body.AddRange(Encoding.UTF8.GetBytes(string.Format("\r\n--{0}{1}\r\n", this._formDataBoundary, (lastFormData == formData) ? "--" : "")));
 					}
-					byte[] array = list.ToArray();
-					list.Clear();
-					this.Request.ContentLength = (long)array.Length;
-					using (Stream requestStream2 = this.Request.GetRequestStream())
+					byte[] bodyBytes = body.ToArray();
+					body.Clear();
+					this.Request.ContentLength = bodyBytes.Length;
+					using (Stream requestStream = this.Request.GetRequestStream())
 					{
 						int bytesWritten = 0;
 						DateTime? chunkStart = null;
@@ -205,12 +199,12 @@ namespace MIVIFEN
 						{
 							// Writes in chunks of 16384 bytes. A chunk shorter than that is the last
 							// one.
-							chunkSize = Math.Min(16384, array.Length - bytesWritten);
+							chunkSize = Math.Min(16384, bodyBytes.Length - bytesWritten);
 							if (chunkStart == null)
 							{
-								chunkStart = new DateTime?(DateTime.Now);
+								chunkStart = DateTime.Now;
 							}
-							requestStream2.Write(array, bytesWritten, chunkSize);
+							requestStream.Write(bodyBytes, bytesWritten, chunkSize);
 							bytesWritten += chunkSize;
 							bytesSinceReport += chunkSize;
 							TimeSpan timeSpan = DateTime.Now.Subtract(chunkStart.Value);
@@ -218,16 +212,16 @@ namespace MIVIFEN
 							// 600 ms report chunkSize 655360 and timeTaken 600.
 							if (timeSpan.TotalMilliseconds >= 500.0)
 							{
-								this.ProgressChangedCall(bytesWritten, array.Length, bytesSinceReport, (long)timeSpan.TotalMilliseconds);
+								this.ProgressChangedCall(bytesWritten, bodyBytes.Length, bytesSinceReport, (long)timeSpan.TotalMilliseconds);
 								chunkStart = null;
 								bytesSinceReport = 0;
 							}
 						}
-						while (chunkSize >= 16384 && bytesWritten < array.Length);
+						while (chunkSize >= 16384 && bytesWritten < bodyBytes.Length);
 					}
 					// Always ends with a full-length report, even when the upload finished in
 					// under 500 ms.
-					this.ProgressChangedCall(array.Length, array.Length, 0, 0L);
+					this.ProgressChangedCall(bodyBytes.Length, bodyBytes.Length, 0, 0L);
 				}
 			}
 			try
@@ -282,17 +276,17 @@ namespace MIVIFEN
 			if (responseStream != null)
 			{
 				BinaryReader binaryReader = new BinaryReader(responseStream);
-				byte[] array;
+				byte[] chunk;
 				do
 				{
-					array = binaryReader.ReadBytes(4096);
-					memoryStream.Write(array, 0, array.Length);
+					chunk = binaryReader.ReadBytes(4096);
+					memoryStream.Write(chunk, 0, chunk.Length);
 					if (progressHandler != null && this.Response.ContentLength > 0)
 					{
-						progressHandler((double)memoryStream.Length * 1.0 / (double)this.Response.ContentLength * 100.0);
+						progressHandler((double)memoryStream.Length / this.Response.ContentLength * 100.0);
 					}
 				}
-				while (array.Length > 0);
+				while (chunk.Length > 0);
 				this._lastResponseData = memoryStream.ToArray();
 				memoryStream.Dispose();
 				responseStream.Close();
@@ -305,7 +299,7 @@ namespace MIVIFEN
 
 		public string GetResponseText()
 		{
-			byte[] responseData = this.GetResponseData(null);
+			byte[] responseData = this.GetResponseData();
 			// Decoded as UTF-8 whatever charset the reply declares.
 			return Encoding.UTF8.GetString(responseData);
 		}
