@@ -204,7 +204,7 @@ namespace application
 
                 var screenshotWindow = new ScreenshotWindow(ScreenshotWindow.Modes.CustomSelection);
                 screenshotWindow.ScreenshotTaken += ScreenshotWindow_ScreenshotTaken;
-                screenshotWindow.ScreenshotCancelled += ScreenshotWindow_screenshotCancelled;
+                screenshotWindow.ScreenshotCancelled += ScreenshotWindow_ScreenshotCancelled;
                 screenshotWindow.Take();
             }));
         }
@@ -217,7 +217,7 @@ namespace application
 
                 var screenshotWindow = new ScreenshotWindow(ScreenshotWindow.Modes.WindowGrabbing);
                 screenshotWindow.ScreenshotTaken += ScreenshotWindow_ScreenshotTaken;
-                screenshotWindow.ScreenshotCancelled += ScreenshotWindow_screenshotCancelled;
+                screenshotWindow.ScreenshotCancelled += ScreenshotWindow_ScreenshotCancelled;
                 screenshotWindow.Take();
             }));
         }
@@ -478,7 +478,7 @@ namespace application
             lock (_uploadQueue) _uploadQueue.Clear();
         }
 
-        public void ScreenshotWindow_screenshotCancelled(ScreenshotWindow screenshotWindow) {
+        public void ScreenshotWindow_ScreenshotCancelled(ScreenshotWindow screenshotWindow) {
             Show();
             Focus();
             Activate();
@@ -766,7 +766,6 @@ namespace application
                     // The outer finally resets the progress bar, status text and cancel button on
                     // every path, including the continue after an unauthorised error.
                     try {
-                        Action copyText = null;
                         // Wait ensures the cancel button is visible before the blocking upload
                         // begins, so it can be clicked mid-upload.
                         Dispatcher.BeginInvoke((Action)(delegate () {
@@ -782,14 +781,14 @@ namespace application
                         uploaded = true;
 
                         if (Properties.Settings.Default.AutocopyURLAfterUpload) {
-                            Dispatcher.BeginInvoke((Action)(copyText ?? (copyText = () => {
+                            Dispatcher.BeginInvoke((Action)(() => {
                                         try {
                                             // Clipboard access can fail when another process holds
                                             // it. The URL copy is best effort.
                                             Clipboard.SetText(uploadedFile.URL);
                                         }
                                         catch (Exception) { }
-                                    })));
+                                    }));
                         }
 
                         _tracking.TrackUpload(uploadedFile, _currentUploadItem.Method);
@@ -993,7 +992,7 @@ namespace application
                 // the arguments with BinaryWriter.Write(string) as one joined command line.
                 using (var reader = new BinaryReader(_pipeServer)) {
                     string args = reader.ReadString();
-                    ParseCommanLineArgs(args.ToCommandLineArgs().ToArray());
+                    ParseCommandLineArgs(args.ToCommandLineArgs().ToArray());
                 }
 
                 _pipeServer.Close();
@@ -1013,9 +1012,9 @@ namespace application
         /// Each recognised switch runs at once if already signed in. Otherwise it is stored for
         /// after login, and only the last stored switch survives. Unknown arguments are ignored.
         /// </summary>
-        public void ParseCommanLineArgs(string[] args) {
-            foreach (string t in args) {
-                switch (t)
+        public void ParseCommandLineArgs(string[] args) {
+            foreach (string arg in args) {
+                switch (arg)
                 {
                     case "/upload-file":
                         if (_api.IsAuthenticated) {
@@ -1103,7 +1102,7 @@ namespace application
                     case "file-added":
                         {
                             // File was added to user
-                            var addedFile = ((Newtonsoft.Json.Linq.JToken)response.Data).ToObject<Seldalix.File>();
+                            var addedFile = response.Data.ToObject<Seldalix.File>();
                             // A file already in the history, by equality, is not added twice, even
                             // when this app's own upload has inserted it.
                             int i = pgAuth_MyAccount.SeldalixHistory.IndexOf(addedFile);
@@ -1116,13 +1115,13 @@ namespace application
                     case "file-updated":
                         {
                             // File has been updated from the server
-                            var updatedFile = ((Newtonsoft.Json.Linq.JToken)response.Data).ToObject<Seldalix.File>();
+                            var updatedFile = response.Data.ToObject<Seldalix.File>();
 
                             Dispatcher.BeginInvoke(
                                 (Action)(() => {
                                     int i = pgAuth_MyAccount.SeldalixHistory.IndexOf(updatedFile);
                                     if (i != -1) {
-                                        Seldalix.File existingFile = (Seldalix.File) pgAuth_MyAccount.SeldalixHistory[i];
+                                        Seldalix.File existingFile = pgAuth_MyAccount.SeldalixHistory[i];
                                         existingFile.Name = updatedFile.Name;
                                         existingFile.URL = updatedFile.URL;
                                         existingFile.Type = updatedFile.Type;
@@ -1138,7 +1137,7 @@ namespace application
                     case "file-deleted":
                         {
                             // File was deleted
-                            var deletedFile = ((Newtonsoft.Json.Linq.JToken)response.Data).ToObject<Seldalix.File>();
+                            var deletedFile = response.Data.ToObject<Seldalix.File>();
 
                             // Removal matches by Seldalix.File equality, because the deserialized
                             // object is a different instance from the one in the list.
